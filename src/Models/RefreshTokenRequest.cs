@@ -1,0 +1,6 @@
+namespace MideMex.MidaLia.Models;
+
+public class RefreshTokenRequest
+{
+    public required string RefreshToken { get; set; }
+}
