@@ -206,7 +206,7 @@ namespace MideMex.MidaLia.Controllers
         /// </summary>
         [HttpPost]
         [LoginExceptionFilter]
-        public async Task<LoginResponse> RefreshToken(RefreshTokenRequest request)
+        public async Task<LoginResponse> RefreshToken(Models.RefreshTokenRequest request)
         {
             var discoResponse = await CheckIdsService();
             var client = new HttpClient();

@@ -9,6 +9,7 @@ using Volo.Abp.Domain.Repositories;
 using MideMex.MidaLia.DingTalk.Auth;
 using MideMex.MidaLia.SystemBase.Devices;
 using MideMex.MidaLia.SystemDictionaries.DingTalks;
+using Volo.Abp.Identity;
 
 namespace MideMex.MidaLia.Grants;
 
@@ -65,5 +66,12 @@ public class DeviceTokenExtensionGrant : AbstractTokenExtensionGrant
                 Errmsg = "接口请求失败." + ex.Message // 错误描述
             };
         }
+    }
+
+    // 设备登录为设备绑定的用户
+    protected override async Task<IdentityUser?> FindUserAsync()
+    {
+        var deviceBind = await DeviceBindRepository.FirstOrDefaultAsync(a => a.DeviceId == ProviderKey);
+        return await UserManager.FindByIdAsync(deviceBind!.BindUser.ToString());
     }
 }

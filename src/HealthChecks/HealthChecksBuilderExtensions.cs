@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Diagnostics.HealthChecks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
-using Volo.Abp.Validation.StringValues;
 
 namespace MideMex.MidaLia.HealthChecks;
 
@@ -14,7 +13,7 @@ public static class HealthChecksBuilderExtensions
     public static void AddMidaLiaHealthChecks(this IServiceCollection services)
     {
         services.AddHealthChecks()
-            .AddCheck<MidaLiaDatabaseCheck>("MidaLia DbContext Check", new[] { "database" });
+            .AddCheck<MidaLiaDatabaseCheck>("MidaLia DbContext Check", tags: new[] { "database" });
 
         ConfigureHealthCheckEndpoint(services, "/health-status");
 
@@ -56,7 +55,7 @@ public static class HealthChecksBuilderExtensions
     }
 
     private static IServiceCollection MapHealthChecksUiEndpoints(this IServiceCollection services,
-        Action<HealthChecks.UI.Configuration.Options>? setupOption = default)
+        Action<global::HealthChecks.UI.Configuration.Options>? setupOption = default)
     {
         services.Configure<AbpEndpointRouterOptions>(routerOptions =>
         {
