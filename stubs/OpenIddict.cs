@@ -16,6 +16,7 @@ using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
 using Volo.Abp.Modularity;
+using Volo.Abp.MultiTenancy;
 using Volo.Abp.OpenIddict.ExtensionGrantTypes;
 using static OpenIddict.Abstractions.OpenIddictConstants;
 using IdentityUser = Volo.Abp.Identity.IdentityUser;
@@ -54,6 +55,8 @@ namespace Volo.Abp.OpenIddict
         public async Task<IActionResult> HandleAsync()
         {
             var request = HttpContext.GetOpenIddictServerRequest()!;
+            using var tenant = HttpContext.RequestServices.GetRequiredService<ICurrentTenant>()
+                .Change(Guid.TryParse(Request.Cookies["__Tenant"], out var tenantId) ? tenantId : null);
             if (request.IsPasswordGrantType())
             {
                 var userManager = HttpContext.RequestServices.GetRequiredService<IdentityUserManager>();

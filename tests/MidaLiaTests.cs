@@ -20,6 +20,7 @@ using MideMex.MidaLia.BusinessBase.Composites;
 using MideMex.MidaLia.BusinessDefinitions.Notifications;
 using MideMex.MidaLia.Models;
 using MideMex.MidaLia.SystemBase.Devices;
+using Volo.Abp.Identity;
 using SignInServer;
 using Xunit;
 
@@ -105,6 +106,13 @@ public class MidaLiaTests(AppFixture app) : IClassFixture<AppFixture>
         Assert.Equal(login.User!.Id, refreshed.User!.Id);
         var bad = await PostAsync<LoginResponse>("/api/Auth/RefreshToken", new { refreshToken = "bad" });
         Assert.Equal("RefreshToken已过期", bad.Message);
+        var tenantId = Guid.NewGuid();
+        await AddAsync(new IdentityRole(Guid.NewGuid(), "admin") { TenantId = tenantId });
+        await AddAsync(new IdentityUser(Guid.NewGuid(), "li", "li@x.cn") { TenantId = tenantId, NormalizedUserName = "LI", SecurityStamp = "s",
+            PasswordHash = new Microsoft.AspNetCore.Identity.PasswordHasher<IdentityUser>().HashPassword(null!, "Li12345!") });
+        login = await LoginAsync("li", "Li12345!");
+        refreshed = await PostAsync<LoginResponse>("/api/Auth/RefreshToken", new { refreshToken = login.RefreshToken });
+        Assert.Equal(login.User!.Id, refreshed.User!.Id);
     }
 
     [Fact]

@@ -38,6 +38,7 @@ namespace MideMex.MidaLia.Controllers
         private readonly IRepository<DeviceBind, Guid> _deviceBindRepository;
         private readonly WeComAuthManager _weComAuthManager;
         private readonly IIdentityRoleRepository _identityRoleRepository;
+        private static readonly HttpClient _httpClient = new HttpClient();
 
         public AuthController(IConfiguration configuration
                             , IUserExpandStore identityUserStore
@@ -61,7 +62,7 @@ namespace MideMex.MidaLia.Controllers
         private async Task<DiscoveryDocumentResponse> CheckIdsService()
         {
             //请求身份认证服务
-            var client = new HttpClient();
+            var client = _httpClient;
             var discoResponse = await client.GetDiscoveryDocumentAsync(new DiscoveryDocumentRequest
             {
                 Address = _configuration["App:SelfUrl"],
@@ -114,7 +115,7 @@ namespace MideMex.MidaLia.Controllers
                 throw new LoginException("用户名密码错误");
             }
             var discoResponse = await CheckIdsService();
-            var client = new HttpClient();
+            var client = _httpClient;
             //创建密码登录模型
             var passwordTokenRequest = new PasswordTokenRequest
             {
@@ -159,7 +160,7 @@ namespace MideMex.MidaLia.Controllers
         [LoginExceptionFilter]
         public async Task<LoginResponse> DingTalkLogin(LoginRequest request)
         {
-            var client = new HttpClient();
+            var client = _httpClient;
             var discoResponse = await CheckIdsService();
             var par = new Parameters();
             par.Add("AuthCode", request.AuthCode);
@@ -209,7 +210,7 @@ namespace MideMex.MidaLia.Controllers
         public async Task<LoginResponse> RefreshToken(Models.RefreshTokenRequest request)
         {
             var discoResponse = await CheckIdsService();
-            var client = new HttpClient();
+            var client = _httpClient;
             var tokenRequest = new IdentityModel.Client.RefreshTokenRequest
             {
                 Address = discoResponse.TokenEndpoint,
@@ -225,8 +226,13 @@ namespace MideMex.MidaLia.Controllers
             var handler = new JwtSecurityTokenHandler();
             var token = handler.ReadJwtToken(tokenResponse.AccessToken);
 
-            var user = await _identityUserRepository.GetAsync(Guid.Parse(token.Claims.FirstOrDefault(a => a.Type == "sub").Value));
+            IdentityUser user;
+            using (_dataFilter.Disable<IMultiTenant>())
+            {
+                user = await _identityUserRepository.GetAsync(Guid.Parse(token.Claims.FirstOrDefault(a => a.Type == "sub").Value));
+            }
 
+            using var tenant = CurrentTenant.Change(user.TenantId);
             var roleId = (await _identityRoleRepository.FindByNormalizedNameAsync("ADMIN", true)).Id;
 
             return new LoginResponse
@@ -246,7 +252,7 @@ namespace MideMex.MidaLia.Controllers
         [LoginExceptionFilter]
         public async Task<TvLoginResponse> TvLogin(string deviceId)
         {
-            var client = new HttpClient();
+            var client = _httpClient;
             var discoResponse = await CheckIdsService();
             var par = new Parameters();
             par.Add("DeviceId", deviceId);
@@ -302,7 +308,7 @@ namespace MideMex.MidaLia.Controllers
         [LoginExceptionFilter]
         public async Task<LoginResponse> WeComLogin(LoginRequest request)
         {
-            var client = new HttpClient();
+            var client = _httpClient;
             var discoResponse = await CheckIdsService();
             var par = new Parameters();
             par.Add("AuthCode", request.AuthCode);

@@ -32,7 +32,8 @@ public class MidaLiaDbContext(DbContextOptions<MidaLiaDbContext> options, IDataF
             b.Navigation(u => u.Roles).AutoInclude();
             b.HasQueryFilter(u => !IsMultiTenantFilterEnabled || u.TenantId == CurrentTenantId);
         });
-        builder.Entity<IdentityRole>().HasQueryFilter(r => !IsMultiTenantFilterEnabled || r.TenantId == CurrentTenantId);
+        builder.Entity<IdentityRole>().HasQueryFilter(r => !IsMultiTenantFilterEnabled || r.TenantId == CurrentTenantId)
+            .HasIndex(r => r.NormalizedName).IsUnique(false);
         builder.Entity<DeviceBind>().Navigation(d => d.DashboardBinds).AutoInclude();
     }
 }

@@ -24,7 +24,6 @@ public class DingTalkTokenExtensionGrant : AbstractTokenExtensionGrant
     protected override async Task<GrantResult> GetResultsAsync()
     {
         string code = GrantContext.Request.GetParameter("AuthCode").ToString(); // 从请求中获取code
-        var type = Enum.Parse<SystemDictionaries.DingTalks.ThirdPartyLoginType>(GrantContext.Request.GetParameter("ThirdPartyLoginType").ToString(),true);
         //参数校验
         if (string.IsNullOrEmpty(code))
         {
@@ -37,6 +36,7 @@ public class DingTalkTokenExtensionGrant : AbstractTokenExtensionGrant
 
         try
         {
+            var type = Enum.Parse<SystemDictionaries.DingTalks.ThirdPartyLoginType>(GrantContext.Request.GetParameter("ThirdPartyLoginType").ToString(),true);
             string? userName;
             //如果是PC端登录
             if (type == SystemDictionaries.DingTalks.ThirdPartyLoginType.PC)

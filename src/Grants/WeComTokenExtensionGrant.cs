@@ -18,7 +18,6 @@ public class WeComTokenExtensionGrant : AbstractTokenExtensionGrant
     protected override async Task<GrantResult> GetResultsAsync()
     {
         string code = GrantContext.Request.GetParameter("AuthCode").ToString(); // 从请求中获取code
-        var type = Enum.Parse<SystemDictionaries.DingTalks.ThirdPartyLoginType>(GrantContext.Request.GetParameter("ThirdPartyLoginType").ToString(),true);
         //参数校验
         if (string.IsNullOrEmpty(code))
         {
@@ -31,6 +30,7 @@ public class WeComTokenExtensionGrant : AbstractTokenExtensionGrant
 
         try
         {
+            var type = Enum.Parse<SystemDictionaries.DingTalks.ThirdPartyLoginType>(GrantContext.Request.GetParameter("ThirdPartyLoginType").ToString(),true);
             string? userName;
 
             if (type == SystemDictionaries.DingTalks.ThirdPartyLoginType.PC)
