@@ -12,7 +12,7 @@ namespace MideMex.MidaLia.DingTalk.Auth;
 /// </summary>
 public class DingTalkAuthManager(IConfiguration configuration) : ITransientDependency
 {
-    private readonly HttpClient _client = new();
+    private static readonly HttpClient _client = new();
 
     /// <summary>
     /// PC端扫码登录：授权码 → 用户token → unionId → userid

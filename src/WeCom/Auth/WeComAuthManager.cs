@@ -13,20 +13,21 @@ namespace MideMex.MidaLia.WeCom.Auth;
 /// </summary>
 public class WeComAuthManager(IConfiguration configuration) : ITransientDependency
 {
+    private static readonly HttpClient _client = new();
+
     /// <summary>
     /// 授权码 → 企业微信 userid，失败时返回 null
     /// </summary>
     public async Task<string?> GetUserInfo(string code)
     {
-        var client = new HttpClient();
         var apiUrl = configuration["WeCom:ApiUrl"];
-        var token = await client.GetFromJsonAsync<JsonElement>(
+        var token = await _client.GetFromJsonAsync<JsonElement>(
             $"{apiUrl}/cgi-bin/gettoken?corpid={configuration["WeCom:CorpId"]}&corpsecret={configuration["WeCom:Secret"]}");
         if (token.GetProperty("errcode").GetInt32() != 0)
         {
             return null;
         }
-        var user = await client.GetFromJsonAsync<JsonElement>(
+        var user = await _client.GetFromJsonAsync<JsonElement>(
             $"{apiUrl}/cgi-bin/auth/getuserinfo?access_token={token.GetProperty("access_token")}&code={Uri.EscapeDataString(code)}");
         return user.GetProperty("errcode").GetInt32() == 0 ? user.GetProperty("userid").GetString() : null;
     }
