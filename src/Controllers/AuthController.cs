@@ -33,7 +33,7 @@ namespace MideMex.MidaLia.Controllers
         private readonly IConfiguration _configuration;
         private readonly IUserExpandStore _identityUserStore;
         private readonly IDataFilter _dataFilter;
-        private readonly DingTalkAuthManager _dingTalkAuthChecker;
+        private readonly DingTalkAuthManager _dingTalkAuthManager;
         private readonly IIdentityUserRepository _identityUserRepository;
         private readonly IRepository<DeviceBind, Guid> _deviceBindRepository;
         private readonly WeComAuthManager _weComAuthManager;
@@ -43,7 +43,7 @@ namespace MideMex.MidaLia.Controllers
         public AuthController(IConfiguration configuration
                             , IUserExpandStore identityUserStore
                             , IDataFilter dataFilter
-                            , DingTalkAuthManager dingTalkAuthChecker
+                            , DingTalkAuthManager dingTalkAuthManager
                             , IIdentityUserRepository identityUserRepository
                             , IRepository<DeviceBind, Guid> deviceBindRepository
                             , WeComAuthManager weComAuthManager
@@ -52,7 +52,7 @@ namespace MideMex.MidaLia.Controllers
             this._configuration = configuration;
             this._identityUserStore = identityUserStore;
             _dataFilter = dataFilter;
-            _dingTalkAuthChecker = dingTalkAuthChecker;
+            _dingTalkAuthManager = dingTalkAuthManager;
             _identityUserRepository = identityUserRepository;
             _deviceBindRepository = deviceBindRepository;
             _weComAuthManager = weComAuthManager;

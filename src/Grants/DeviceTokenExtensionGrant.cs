@@ -24,9 +24,9 @@ public class DeviceTokenExtensionGrant : AbstractTokenExtensionGrant
 
     protected override async Task<GrantResult> GetResultsAsync()
     {
-        string code = GrantContext.Request.GetParameter("DeviceId").ToString();
+        string deviceId = GrantContext.Request.GetParameter("DeviceId").ToString();
         //参数校验
-        if (string.IsNullOrEmpty(code))
+        if (string.IsNullOrEmpty(deviceId))
         {
             return new GrantResult
             {
@@ -37,11 +37,11 @@ public class DeviceTokenExtensionGrant : AbstractTokenExtensionGrant
 
         try
         {
-            var deviceBind = await DeviceBindRepository.FirstOrDefaultAsync(a => a.DeviceId == code);
+            var deviceBind = await DeviceBindRepository.FirstOrDefaultAsync(a => a.DeviceId == deviceId);
             // 返回结果
             if (deviceBind != null)
             {
-                ProviderKey = code;
+                ProviderKey = deviceId;
                 return new GrantResult
                 {
                     Errcode = 0, // 错误代码

@@ -18,10 +18,10 @@ public class IndexModel : AbpPageModel
     protected IOpenIddictApplicationRepository OpenIdApplicationRepository { get; }
     protected ILanguageProvider LanguageProvider { get; }
 
-    public IndexModel(IOpenIddictApplicationRepository openIdApplicationmRepository,
+    public IndexModel(IOpenIddictApplicationRepository openIdApplicationRepository,
         ILanguageProvider languageProvider)
     {
-        OpenIdApplicationRepository = openIdApplicationmRepository;
+        OpenIdApplicationRepository = openIdApplicationRepository;
         LanguageProvider = languageProvider;
     }
 
