@@ -62,8 +62,7 @@ namespace MideMex.MidaLia.Controllers
         private async Task<DiscoveryDocumentResponse> CheckIdsService()
         {
             //请求身份认证服务
-            var client = _httpClient;
-            var discoResponse = await client.GetDiscoveryDocumentAsync(new DiscoveryDocumentRequest
+            var discoResponse = await _httpClient.GetDiscoveryDocumentAsync(new DiscoveryDocumentRequest
             {
                 Address = _configuration["App:SelfUrl"],
                 Policy =
@@ -115,7 +114,6 @@ namespace MideMex.MidaLia.Controllers
                 throw new LoginException("用户名密码错误");
             }
             var discoResponse = await CheckIdsService();
-            var client = _httpClient;
             //创建密码登录模型
             var passwordTokenRequest = new PasswordTokenRequest
             {
@@ -130,7 +128,7 @@ namespace MideMex.MidaLia.Controllers
                 passwordTokenRequest.Headers.Add("Cookie", $"__Tenant={user.TenantId}");
             }
             //请求登录服务
-            var tokenResponse = await client.RequestPasswordTokenAsync(passwordTokenRequest);
+            var tokenResponse = await _httpClient.RequestPasswordTokenAsync(passwordTokenRequest);
             if (tokenResponse.IsError)
             {
                 throw new LoginException("用户名密码错误");
@@ -160,7 +158,6 @@ namespace MideMex.MidaLia.Controllers
         [LoginExceptionFilter]
         public async Task<LoginResponse> DingTalkLogin(LoginRequest request)
         {
-            var client = _httpClient;
             var discoResponse = await CheckIdsService();
             var par = new Parameters();
             par.Add("AuthCode", request.AuthCode);
@@ -173,7 +170,7 @@ namespace MideMex.MidaLia.Controllers
                 GrantType = "DingTalk"
             };
             //请求登录服务
-            var tokenResponse = await client.RequestTokenAsync(tokenRequest);
+            var tokenResponse = await _httpClient.RequestTokenAsync(tokenRequest);
             if (tokenResponse.IsError)
             {
                 return new LoginResponse
@@ -210,7 +207,6 @@ namespace MideMex.MidaLia.Controllers
         public async Task<LoginResponse> RefreshToken(Models.RefreshTokenRequest request)
         {
             var discoResponse = await CheckIdsService();
-            var client = _httpClient;
             var tokenRequest = new IdentityModel.Client.RefreshTokenRequest
             {
                 Address = discoResponse.TokenEndpoint,
@@ -218,7 +214,7 @@ namespace MideMex.MidaLia.Controllers
                 RefreshToken = request.RefreshToken,
                 Scope = "MidaLia offline_access",
             };
-            var tokenResponse = await client.RequestRefreshTokenAsync(tokenRequest);
+            var tokenResponse = await _httpClient.RequestRefreshTokenAsync(tokenRequest);
             if (tokenResponse.IsError)
             {
                 throw new LoginException("RefreshToken已过期");
@@ -252,7 +248,6 @@ namespace MideMex.MidaLia.Controllers
         [LoginExceptionFilter]
         public async Task<TvLoginResponse> TvLogin(string deviceId)
         {
-            var client = _httpClient;
             var discoResponse = await CheckIdsService();
             var par = new Parameters();
             par.Add("DeviceId", deviceId);
@@ -264,7 +259,7 @@ namespace MideMex.MidaLia.Controllers
                 GrantType = "Device"
             };
             //请求登录服务
-            var tokenResponse = await client.RequestTokenAsync(tokenRequest);
+            var tokenResponse = await _httpClient.RequestTokenAsync(tokenRequest);
             if (tokenResponse.IsError)
             {
                 return new TvLoginResponse
@@ -308,7 +303,6 @@ namespace MideMex.MidaLia.Controllers
         [LoginExceptionFilter]
         public async Task<LoginResponse> WeComLogin(LoginRequest request)
         {
-            var client = _httpClient;
             var discoResponse = await CheckIdsService();
             var par = new Parameters();
             par.Add("AuthCode", request.AuthCode);
@@ -321,7 +315,7 @@ namespace MideMex.MidaLia.Controllers
                 GrantType = "WeCom"
             };
             //请求登录服务
-            var tokenResponse = await client.RequestTokenAsync(tokenRequest);
+            var tokenResponse = await _httpClient.RequestTokenAsync(tokenRequest);
             if (tokenResponse.IsError)
             {
                 return new LoginResponse

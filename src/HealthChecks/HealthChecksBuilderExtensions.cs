@@ -41,7 +41,7 @@ public static class HealthChecksBuilderExtensions
             options.EndpointConfigureActions.Add(endpointContext =>
             {
                 endpointContext.Endpoints.MapHealthChecks(
-                    ((PathString)path.EnsureStartsWith('/')),
+                    path.EnsureStartsWith('/'),
                     new HealthCheckOptions
                     {
                         Predicate = _ => true,

@@ -22,7 +22,7 @@ public class MidaLiaDatabaseCheck : IHealthCheck, ITransientDependency
         try
         {
             await IdentityRoleRepository.GetListAsync("Id", 1, 0, default, false, cancellationToken);
-            return HealthCheckResult.Healthy($"Could connect to database and get record.");
+            return HealthCheckResult.Healthy("Could connect to database and get record.");
         }
         catch (System.Exception ex)
         {

@@ -5,7 +5,7 @@ using Volo.Abp.AspNetCore.SignalR;
 namespace MideMex.MidaLia.InternalMessages;
 
 [HubRoute("/Notification")]
-public class NotificationHub(): AbpHub
+public class NotificationHub : AbpHub
 {
     public async Task SendPersistentMessage(string message)
     {

@@ -11,7 +11,7 @@ namespace MideMex.MidaLia.Pages;
 
 public class IndexModel : AbpPageModel
 {
-    public List<Volo.Abp.OpenIddict.Applications.OpenIddictApplication> Applications { get; protected set; }
+    public List<OpenIddictApplication> Applications { get; protected set; }
     public IReadOnlyList<LanguageInfo> Languages { get; protected set; }
     public string CurrentLanguage { get; protected set; }
 
@@ -27,8 +27,7 @@ public class IndexModel : AbpPageModel
 
     public async Task OnGetAsync()
     {
-        List<OpenIddictApplication> applications = await OpenIdApplicationRepository.GetListAsync();
-        Applications = applications;
+        Applications = await OpenIdApplicationRepository.GetListAsync();
         Languages = await LanguageProvider.GetLanguagesAsync();
         CurrentLanguage = CultureInfo.CurrentCulture.DisplayName;
     }
