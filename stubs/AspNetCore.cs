@@ -40,11 +40,9 @@ namespace Microsoft.AspNetCore.Routing
         public List<Action<EndpointRouteBuilderContext>> EndpointConfigureActions { get; } = new();
     }
 
-    public class EndpointRouteBuilderContext(IEndpointRouteBuilder endpoints, IServiceProvider scopeServiceProvider)
+    public class EndpointRouteBuilderContext(IEndpointRouteBuilder endpoints)
     {
         public IEndpointRouteBuilder Endpoints { get; } = endpoints;
-
-        public IServiceProvider ScopeServiceProvider { get; } = scopeServiceProvider;
     }
 }
 
@@ -56,8 +54,7 @@ namespace Microsoft.AspNetCore.Builder
         {
             return app.UseEndpoints(endpoints =>
             {
-                using var scope = app.ApplicationServices.CreateScope();
-                var context = new EndpointRouteBuilderContext(endpoints, scope.ServiceProvider);
+                var context = new EndpointRouteBuilderContext(endpoints);
                 foreach (var action in app.ApplicationServices.GetRequiredService<IOptions<AbpEndpointRouterOptions>>().Value.EndpointConfigureActions)
                 {
                     action(context);
